@@ -165,12 +165,12 @@ namespace ZALVIZO
    Directory.CreateDirectory(root);
    try
    {
-    var release=new Release{version="v1",platform="windows",file_name="release.rar",file_bytes=20,download_url="https://raw.githubusercontent.com/sample-owner/zalvizo/0123456789012345678901234567890123456789/Baldur's%20Gate%203%20Romanian%20Translate/release.rar"};
+    var release=new Release{version="v1",platform="windows",file_name="release.rar",file_bytes=20,download_url="https://raw.githubusercontent.com/example-translator/zalvizo/0123456789012345678901234567890123456789/Baldur's%20Gate%203%20Romanian%20Translate/release.rar"};
     Engine.Validate(release);
     string url=release.download_url;
     // Each variant must be rejected by Validate: plain http, another repository owner, a branch
     // name instead of a 40-character commit id, and an added query string.
-    foreach(string u in new string[]{url.Replace("https:","http:"),url.Replace("sample-owner/zalvizo","stranger/repo"),url.Replace("0123456789012345678901234567890123456789","main"),url+"?token=x"})
+    foreach(string u in new string[]{url.Replace("https:","http:"),url.Replace("example-translator/zalvizo","stranger/repo"),url.Replace("0123456789012345678901234567890123456789","main"),url+"?token=x"})
     {
      release.download_url=u;bool rejected=false;try{Engine.Validate(release);}catch(InvalidDataException){rejected=true;}
      Assert(rejected,"Untrusted archive accepted");
