@@ -1,20 +1,42 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace ZALVIZO.Tests {
     /// <summary>
-    /// Runs the built program with a command-line mode, as a user does, and reads what it writes.
+    /// Runs the built program with a command-line mode, as a user does through start.sh, and
+    /// checks what it writes.
     /// </summary>
-    public class Modes {
-        static string Program { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZALVIZO-Updater.exe"); } }
-        static string Run(params string[] args) {
-            string report = Path.Combine(Path.GetTempPath(), "zalvizo-report-" + Guid.NewGuid().ToString("N") + ".txt");
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Program + "\" " + args[0] + " \"" + report + "\"" + (args.Length > 1 ? " \"" + args[1] + "\"" : "")) { UseShellExecute = false };
+    public class Modes : IDisposable {
+        readonly string folder = Path.Combine(Path.GetTempPath(), "zalvizo-modes-" + Guid.NewGuid().ToString("N"));
+        public Modes() { Directory.CreateDirectory(folder); }
+        public void Dispose() { Directory.Delete(folder, true); }
+
+        string Run(params string[] args) {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZALVIZO-Updater.exe");
+            ProcessStartInfo start = new ProcessStartInfo("mono", String.Join(" ", new[] { exe }.Concat(args.Select(a => a.StartsWith("--") ? a : Path.Combine(folder, a))).Select(a => "\"" + a + "\""))) {
+                UseShellExecute = false, WorkingDirectory = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"))
+            };
             using (Process p = Process.Start(start)) { Assert.True(p.WaitForExit(120000), "timed out"); Assert.Equal(0, p.ExitCode); }
-            try { return File.ReadAllText(report); } finally { File.Delete(report); }
+            return Path.Combine(folder, args[1]);
         }
-        [Fact] public void SelfTestPasses() { Assert.StartsWith("PASS", Run("--self-test")); }
+
+        [Fact] public void SelfTestPasses() { Assert.StartsWith("PASS", File.ReadAllText(Run("--self-test", "report.txt"))); }
+        [Fact] public void RenderingPassesAtEveryScale() { Assert.StartsWith("PASS", File.ReadAllText(Run("--test-rendering", "report.txt"))); }
+        [Fact] public void CornersShowTheDesktopBehindTheWindow() {
+            Assert.StartsWith("PASS", File.ReadAllText(Run("--test-corners", "report.txt", "shot.png")));
+            // The shot must show the window itself, not only the backdrop behind it.
+            using (Bitmap shot = new Bitmap(Path.Combine(folder, "shot.png"))) Assert.Equal(Color.FromArgb(11, 12, 15).ToArgb(), shot.GetPixel(shot.Width / 2, shot.Height - 30).ToArgb());
+        }
+        [Fact] public void CaptureWritesTheRoundedWindow() {
+            using (Bitmap shot = new Bitmap(Run("--capture", "shot.png"))) {
+                Assert.Equal(new Size(680, 472), shot.Size);
+                Assert.Equal(0, shot.GetPixel(1, 1).A);
+                Assert.Equal(255, shot.GetPixel(340, 30).A);
+            }
+        }
     }
 }
