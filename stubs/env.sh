@@ -1,6 +1,7 @@
 # Sourced by start.sh and test.sh: builds the stand-ins in stubs/ and sets up the environment in
-# which the program runs under Mono. Starts Xvfb where there is no display; stop_stubs ends what
-# it started.
+# which the program runs under Mono. Starts the release feed and download host stand-in, and Xvfb
+# where there is no display; stop_stubs ends what it started. Needs root for the hosts file and
+# port 443.
 stubs="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 mkdir -p "$stubs/lib"
 [ "$stubs/lib/libwinapi.so" -nt "$stubs/winapi.c" ] || gcc -shared -fPIC -O2 -o "$stubs/lib/libwinapi.so" "$stubs/winapi.c" -lX11 -lXext
@@ -16,6 +17,20 @@ cat > "$HOME/.mono/config" <<CONFIG
 CONFIG
 export LD_PRELOAD="$stubs/lib/libpangofix.so" TZDIR="$stubs/zoneinfo"
 started_pids=()
+# The hosts file points both hosts at this machine, where server.py answers with a certificate
+# from a local CA that Mono is told to trust.
+tls="$stubs/lib/tls"
+if [ ! -f "$tls/server.crt" ]; then
+    mkdir -p "$tls"
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=ZALVIZO stand-in CA" -keyout "$tls/ca.key" -out "$tls/ca.crt" 2>/dev/null
+    openssl req -newkey rsa:2048 -nodes -subj "/CN=translation-db.example" -keyout "$tls/server.key" -out "$tls/server.csr" 2>/dev/null
+    printf 'subjectAltName=DNS:translation-db.example,DNS:raw.githubusercontent.com\n' > "$tls/san.ext"
+    openssl x509 -req -days 3650 -in "$tls/server.csr" -CA "$tls/ca.crt" -CAkey "$tls/ca.key" -CAcreateserial -extfile "$tls/san.ext" -out "$tls/server.crt" 2>/dev/null
+fi
+cert-sync --user "$tls/ca.crt" >/dev/null
+grep -q "translation-db.example" /etc/hosts || echo "127.0.0.1 translation-db.example raw.githubusercontent.com" >> /etc/hosts
+python3 "$stubs/server.py" "$tls" 2>"$stubs/lib/server.log" & started_pids+=($!)
+for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null && break; sleep .1; done
 if [ -z "${DISPLAY:-}" ]; then
     export DISPLAY=:87
     Xvfb "$DISPLAY" -screen 0 1920x1080x24 -nolisten tcp >/dev/null 2>&1 & started_pids+=($!)

@@ -31,6 +31,12 @@ namespace ZALVIZO.Tests {
             // The shot must show the window itself, not only the backdrop behind it.
             using (Bitmap shot = new Bitmap(Path.Combine(folder, "shot.png"))) Assert.Equal(Color.FromArgb(11, 12, 15).ToArgb(), shot.GetPixel(shot.Width / 2, shot.Height - 30).ToArgb());
         }
+        [Fact] public void UiUpdatesAGameFolderFromTheFeed() { Assert.StartsWith("PASS", File.ReadAllText(Run("--test-ui", "report.txt"))); }
+        [Fact] public void VerifyFeedWritesThePickedRelease() {
+            Release picked = Engine.Json.Deserialize<Release>(File.ReadAllText(Run("--verify-feed", "feed.json")));
+            Assert.Equal("v0.8.1", picked.version);
+            Assert.Equal(241, picked.file_bytes);
+        }
         [Fact] public void CaptureWritesTheRoundedWindow() {
             using (Bitmap shot = new Bitmap(Run("--capture", "shot.png"))) {
                 Assert.Equal(new Size(680, 472), shot.Size);
