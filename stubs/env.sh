@@ -7,6 +7,7 @@ mkdir -p "$stubs/lib"
 [ "$stubs/lib/libwinapi.so" -nt "$stubs/winapi.c" ] || gcc -shared -fPIC -O2 -o "$stubs/lib/libwinapi.so" "$stubs/winapi.c" -lX11 -lXext
 [ "$stubs/lib/libpangofix.so" -nt "$stubs/pangofix.c" ] || gcc -shared -fPIC -O2 -o "$stubs/lib/libpangofix.so" "$stubs/pangofix.c" -ldl
 [ "$stubs/lib/desktop" -nt "$stubs/desktop.c" ] || gcc -O2 -o "$stubs/lib/desktop" "$stubs/desktop.c" -lX11
+export HOME="${HOME:-$(cd ~ && pwd)}"
 # Mono takes the user's own config over its global one, where gdi32.dll names libgdiplus.
 mkdir -p "$HOME/.mono"
 cat > "$HOME/.mono/config" <<CONFIG
