@@ -7,6 +7,5 @@ for a in "$@"; do case "$a" in --*) args+=("$a") ;; *) args+=("$(realpath -m -- 
 cd "$(dirname "$0")"
 dotnet build src -v q -nologo >/dev/null
 source stubs/env.sh
-trap stop_stubs EXIT
 cd stubs
 mono ../src/bin/Debug/net48/ZALVIZO-Updater.exe "${args[@]}"

@@ -3,5 +3,4 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 source stubs/env.sh
-trap stop_stubs EXIT
 dotnet test tests

@@ -33,9 +33,13 @@ grep -q "translation-db.example" /etc/hosts || echo "127.0.0.1 translation-db.ex
 python3 "$stubs/server.py" "$tls" 2>"$stubs/lib/server.log" & started_pids+=($!)
 for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null && break; sleep .1; done
 if [ -z "${DISPLAY:-}" ]; then
-    export DISPLAY=:87
-    Xvfb "$DISPLAY" -screen 0 1920x1080x24 -nolisten tcp >/dev/null 2>&1 & started_pids+=($!)
-    for _ in $(seq 50); do xdpyinfo >/dev/null 2>&1 && break; sleep .1; done
+    # Xvfb takes a free display and writes its number once it is ready.
+    display_file=$(mktemp)
+    Xvfb -displayfd 3 -screen 0 1920x1080x24 -nolisten tcp 3>"$display_file" >/dev/null 2>&1 & started_pids+=($!)
+    for _ in $(seq 100); do [ -s "$display_file" ] && break; sleep .1; done
+    export DISPLAY=":$(cat "$display_file")"; rm -f "$display_file"
     "$stubs/lib/desktop" 2>/dev/null & started_pids=($! "${started_pids[@]}")
 fi
 stop_stubs() { for pid in "${started_pids[@]}"; do kill "$pid" 2>/dev/null || true; done; }
+trap stop_stubs EXIT
+trap 'exit 1' INT TERM
