@@ -11,8 +11,7 @@ namespace ZALVIZO.Tests {
         readonly string root = Path.Combine(Path.GetTempPath(), "ZALVIZO-Test-" + Guid.NewGuid().ToString("N"));
         public EngineRules() {
             Directory.CreateDirectory(Path.Combine(root, "bin")); Directory.CreateDirectory(Path.Combine(root, "Data", "Localization"));
-            // Engine finds tar.exe in the working directory under Mono, as the program runs from stubs/.
-            Directory.SetCurrentDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
+            Directory.SetCurrentDirectory(Modes.Stubs);
         }
         public void Dispose() { Engine.DeleteWork(root); }
 

@@ -11,6 +11,10 @@ namespace ZALVIZO.Tests {
     /// checks what it writes.
     /// </summary>
     public class Modes : IDisposable {
+        /// <summary>
+        /// The program runs from stubs/, where Engine finds the tar.exe stand-in under Mono.
+        /// </summary>
+        public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
         readonly string folder = Path.Combine(Path.GetTempPath(), "zalvizo-modes-" + Guid.NewGuid().ToString("N"));
         public Modes() { Directory.CreateDirectory(folder); }
         public void Dispose() { Directory.Delete(folder, true); }
@@ -18,7 +22,7 @@ namespace ZALVIZO.Tests {
         string Run(params string[] args) {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZALVIZO-Updater.exe");
             ProcessStartInfo start = new ProcessStartInfo("mono", String.Join(" ", new[] { exe }.Concat(args.Select(a => a.StartsWith("--") ? a : Path.Combine(folder, a))).Select(a => "\"" + a + "\""))) {
-                UseShellExecute = false, WorkingDirectory = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"))
+                UseShellExecute = false, WorkingDirectory = Stubs
             };
             using (Process p = Process.Start(start)) { Assert.True(p.WaitForExit(120000), "timed out"); Assert.Equal(0, p.ExitCode); }
             return Path.Combine(folder, args[1]);
