@@ -19,11 +19,12 @@ CONFIG
 export LD_PRELOAD="$stubs/lib/libpangofix.so" TZDIR="$stubs/zoneinfo"
 started_pids=()
 # The hosts file points both hosts at this machine, where server.py answers with a certificate
-# from a local CA that Mono is told to trust.
+# from a local CA that Mono is told to trust. Each CA's name is its own: cert-sync does not take
+# a new CA in place of a trusted one of the same name.
 tls="$stubs/lib/tls"
 if [ ! -f "$tls/server.crt" ]; then
     mkdir -p "$tls"
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=ZALVIZO stand-in CA" -keyout "$tls/ca.key" -out "$tls/ca.crt" 2>/dev/null
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=ZALVIZO stand-in CA $(date +%s%N)" -keyout "$tls/ca.key" -out "$tls/ca.crt" 2>/dev/null
     openssl req -newkey rsa:2048 -nodes -subj "/CN=translation-db.example" -keyout "$tls/server.key" -out "$tls/server.csr" 2>/dev/null
     printf 'subjectAltName=DNS:translation-db.example,DNS:raw.githubusercontent.com\n' > "$tls/san.ext"
     openssl x509 -req -days 3650 -in "$tls/server.csr" -CA "$tls/ca.crt" -CAkey "$tls/ca.key" -CAcreateserial -extfile "$tls/san.ext" -out "$tls/server.crt" 2>/dev/null
