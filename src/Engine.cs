@@ -221,10 +221,11 @@ namespace ZALVIZO {
             finally { if (File.Exists(temp)) File.Delete(temp); }
         }
         /// <summary>
-        /// Unreadable or invalid settings fall back to defaults. A missing Installs map is filled
-        /// so Local can look records up.
+        /// Unreadable or invalid settings fall back to defaults. The serializer builds Installs
+        /// without the case-insensitive comparer, so its records are copied into a fresh map; a
+        /// missing map stays empty so Local can look records up.
         /// </summary>
-        public static Settings LoadSettings() { try { Settings s = Json.Deserialize<Settings>(File.ReadAllText(SettingsPath)); if (s != null) { if (s.Installs == null) s.Installs = new Dictionary<string, Receipt>(); return s; } } catch { } return new Settings(); }
+        public static Settings LoadSettings() { try { Settings s = Json.Deserialize<Settings>(File.ReadAllText(SettingsPath)); if (s != null) { Dictionary<string, Receipt> installs = new Settings().Installs; if (s.Installs != null) foreach (KeyValuePair<string, Receipt> item in s.Installs) installs[item.Key] = item.Value; s.Installs = installs; return s; } } catch { } return new Settings(); }
         /// <summary>
         /// Writing goes to a temp file first and is then replaced or moved, so an interrupted save
         /// leaves the previous settings intact.

@@ -98,8 +98,9 @@ namespace ZALVIZO
                 }
                 if(capture!=null||TestReport!=null) Close(); };
             // While busy the window never closes. During a check or download the user may cancel.
-            // Once installing has begun, the close is simply refused.
-            FormClosing+=delegate(object s,FormClosingEventArgs e){if(busy){e.Cancel=true; if(!applying && MessageBox.Show(this,"Anulezi operația în curs?","ZALVIZO",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes)cancellation.Cancel();}};
+            // Once installing has begun, the close is simply refused. The operation may end while
+            // the question is open, and its token source is then gone.
+            FormClosing+=delegate(object s,FormClosingEventArgs e){if(busy){e.Cancel=true; if(!applying && MessageBox.Show(this,"Anulezi operația în curs?","ZALVIZO",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes&&cancellation!=null)cancellation.Cancel();}};
         }
         private void ApplyWindowIcons()
         {
@@ -328,11 +329,9 @@ namespace ZALVIZO
                     return Engine.Extract(archive,pak,cancellation.Token);
                 });
                 // Extract runs on a pool thread, so cancellation is checked again here before
-                // settings are touched.
+                // the install begins.
                 cancellation.Token.ThrowIfCancellationRequested();
-                // The receipt is saved to settings before Install runs. If the install then fails,
-                // settings already name the new version for this folder.
-                progress.Value=92; var receipt=new Receipt{Version=release.version,Hash=hash,Url=release.download_url,Published=release.published_at};settings.Installs[folder]=receipt;Engine.SaveSettings(settings);
+                progress.Value=92; var receipt=new Receipt{Version=release.version,Hash=hash,Url=release.download_url,Published=release.published_at};
                 // From this point the close prompt no longer offers cancellation, although the
                 // install's own check still honours a token that was already cancelled.
                 applying=true; status.Text="Instalez traducerea și păstrez copia de siguranță…";
@@ -340,6 +339,9 @@ namespace ZALVIZO
                 {
                     Engine.Install(folder,pak,hash,delegate {cancellation.Token.ThrowIfCancellationRequested();});
                 });
+                // The receipt is saved only once Install has run, so a failed install keeps the
+                // earlier receipt for this folder.
+                settings.Installs[folder]=receipt;Engine.SaveSettings(settings);
                 installed=receipt;localVersion.Text=receipt.Version;progress.Value=100;status.Text="Actualizare finalizată. Poți porni jocul.";
             }
             catch(OperationCanceledException)

@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 namespace ZALVIZO.Tests {
@@ -13,7 +14,8 @@ namespace ZALVIZO.Tests {
             Directory.CreateDirectory(Path.Combine(root, "bin")); Directory.CreateDirectory(Path.Combine(root, "Data", "Localization"));
             Directory.SetCurrentDirectory(Modes.Stubs);
         }
-        public void Dispose() { Engine.DeleteWork(root); }
+        public void Dispose() { Engine.SettingsPath = settingsPath; Engine.DeleteWork(root); }
+        readonly string settingsPath = Engine.SettingsPath;
 
         [Fact] public void ResolveRootNeedsAGameExecutableAndTheExistingPack() {
             File.WriteAllText(Engine.Target(root), "LSPKfixture");
@@ -46,6 +48,29 @@ namespace ZALVIZO.Tests {
         [Fact] public void ExtractRefusesAnythingButARootPack() {
             Assert.Throws<InvalidDataException>(() => Engine.Extract(Zip("Data/English.pak", "LSPK nested pack fixture"), Path.Combine(root, "a.pak"), CancellationToken.None));
             Assert.Throws<InvalidDataException>(() => Engine.Extract(Zip("English.pak", "PK not a game pack fixture"), Path.Combine(root, "b.pak"), CancellationToken.None));
+        }
+        [Fact] public void ReloadedSettingsMatchFoldersInAnyCase() {
+            Engine.SettingsPath = Path.Combine(root, "settings.json");
+            // Two keys that differ only in case, as a case-sensitive map could have saved them.
+            File.WriteAllText(Engine.SettingsPath, "{\"Folder\":\"G\",\"Installs\":{\"C:\\\\Games\\\\BG3\":{\"Version\":\"v1\"},\"c:\\\\games\\\\bg3\":{\"Version\":\"v2\"}}}");
+            Settings settings = Engine.LoadSettings();
+            Assert.Equal("G", settings.Folder);
+            Assert.Equal("v2", Assert.Single(settings.Installs).Value.Version);
+            Assert.Equal("v2", settings.Installs[@"C:\GAMES\BG3"].Version);
+        }
+        [Fact] public void AFailedInstallKeepsTheEarlierReceipt() {
+            File.WriteAllText(Path.Combine(root, "bin", "bg3.exe"), "fixture"); File.WriteAllText(Engine.Target(root), "LSPKearlier fixture");
+            Engine.SettingsPath = Path.Combine(root, "settings.json");
+            Settings settings = new Settings { Folder = root }; settings.Installs[root] = new Receipt { Version = "v0.8.0", Hash = Engine.Hash(Engine.Target(root)) };
+            Engine.SaveSettings(settings);
+            string report = Path.Combine(root, "report.txt");
+            using (MainWindow window = new MainWindow(null) { TestReport = report }) {
+                // The folder stops being a game folder once the window has taken it, so Install refuses it.
+                File.Delete(Path.Combine(root, "bin", "bg3.exe"));
+                Application.Run(window);
+            }
+            Assert.StartsWith("FAIL", File.ReadAllText(report));
+            Assert.Equal("v0.8.0", Engine.LoadSettings().Installs[root].Version);
         }
     }
 }

@@ -5,6 +5,9 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
+// Windows from both test classes share one screen, and the corner test reads that screen.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ZALVIZO.Tests {
     /// <summary>
     /// Runs the built program with a command-line mode, as a user does through start.sh, and
