@@ -208,7 +208,7 @@ namespace ZALVIZO
                 foreach(var item in designLayout)
                 {
                     // For example, at scale 1.25 a control designed at (24,146,310,92) becomes
-                    // (30,183,388,115).
+                    // (30,182,388,115), as Math.Round takes halves to the even number.
                     var b=item.Bounds; item.Control.Bounds=new Rectangle((int)Math.Round(b.X*scale),(int)Math.Round(b.Y*scale),(int)Math.Round(b.Width*scale),(int)Math.Round(b.Height*scale));
                     item.Control.Font=new Font(item.Family,item.FontSize*scale,item.Style,GraphicsUnit.Pixel);
                 }
