@@ -10,12 +10,13 @@ using Xunit;
 namespace ZALVIZO.Tests {
     public class EngineRules : IDisposable {
         readonly string root = Path.Combine(Path.GetTempPath(), "ZALVIZO-Test-" + Guid.NewGuid().ToString("N"));
+        readonly string settingsPath = Engine.SettingsPath;
         public EngineRules() {
             Directory.CreateDirectory(Path.Combine(root, "bin")); Directory.CreateDirectory(Path.Combine(root, "Data", "Localization"));
             Directory.SetCurrentDirectory(Modes.Stubs);
+            Engine.SettingsPath = Path.Combine(root, "settings.json");
         }
         public void Dispose() { Engine.SettingsPath = settingsPath; Engine.DeleteWork(root); }
-        readonly string settingsPath = Engine.SettingsPath;
 
         [Fact] public void ResolveRootNeedsAGameExecutableAndTheExistingPack() {
             File.WriteAllText(Engine.Target(root), "LSPKfixture");
@@ -50,7 +51,6 @@ namespace ZALVIZO.Tests {
             Assert.Throws<InvalidDataException>(() => Engine.Extract(Zip("English.pak", "PK not a game pack fixture"), Path.Combine(root, "b.pak"), CancellationToken.None));
         }
         [Fact] public void ReloadedSettingsMatchFoldersInAnyCase() {
-            Engine.SettingsPath = Path.Combine(root, "settings.json");
             // Two keys that differ only in case, as a case-sensitive map could have saved them.
             File.WriteAllText(Engine.SettingsPath, "{\"Folder\":\"G\",\"Installs\":{\"C:\\\\Games\\\\BG3\":{\"Version\":\"v1\"},\"c:\\\\games\\\\bg3\":{\"Version\":\"v2\"}}}");
             Settings settings = Engine.LoadSettings();
@@ -60,7 +60,6 @@ namespace ZALVIZO.Tests {
         }
         [Fact] public void AFailedInstallKeepsTheEarlierReceipt() {
             File.WriteAllText(Path.Combine(root, "bin", "bg3.exe"), "fixture"); File.WriteAllText(Engine.Target(root), "LSPKearlier fixture");
-            Engine.SettingsPath = Path.Combine(root, "settings.json");
             Settings settings = new Settings { Folder = root }; settings.Installs[root] = new Receipt { Version = "v0.8.0", Hash = Engine.Hash(Engine.Target(root)) };
             Engine.SaveSettings(settings);
             string report = Path.Combine(root, "report.txt");
