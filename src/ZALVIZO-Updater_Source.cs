@@ -1,10 +1,5 @@
 using System;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Web.Script.Serialization;
 using System.Collections.Generic;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 
 namespace ZALVIZO {
 public class Release {

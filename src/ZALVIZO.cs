@@ -1,17 +1,13 @@
 using System;
 using System.Runtime.InteropServices;
 using System.IO;
-using System.Net.Http;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Drawing.Text;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 namespace ZALVIZO
 {

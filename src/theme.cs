@@ -1,12 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Drawing.Text;
 using System.IO;
-using System.Net.Http;
-using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 using System.Reflection;
 using System.Windows.Forms;
