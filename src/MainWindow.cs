@@ -9,8 +9,8 @@ namespace ZALVIZO
 {
     public class MainWindow : Form
     {
-        private const int DesignWidth = 680;
-        private const int DesignHeight = 472;
+        public const int DesignWidth = 680;
+        public const int DesignHeight = 472;
         private readonly System.Collections.Generic.List<DesignItem> designLayout = new System.Collections.Generic.List<DesignItem>();
         private bool layoutReady;
         private bool scaling;
@@ -123,7 +123,7 @@ namespace ZALVIZO
             using(var masked=new Bitmap(rendered.Width,rendered.Height,System.Drawing.Imaging.PixelFormat.Format32bppArgb))
             using(var graphics=Graphics.FromImage(masked))
             using(var surface=new TextureBrush(rendered))
-            using(var path=SoftButton.Round(new Rectangle(0,0,rendered.Width-1,rendered.Height-1),(int)(20*rendered.Width/680f)))
+            using(var path=SoftButton.Round(new Rectangle(0,0,rendered.Width-1,rendered.Height-1),(int)(20*rendered.Width/(float)DesignWidth)))
             { graphics.Clear(Color.Transparent); graphics.SmoothingMode=SmoothingMode.AntiAlias; graphics.FillPath(surface,path); masked.Save(file,System.Drawing.Imaging.ImageFormat.Png); }
         }
         /// <summary>

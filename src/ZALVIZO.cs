@@ -81,7 +81,7 @@ namespace ZALVIZO
      apply.Invoke(w,new object[]{scale});
      // The expected size is the 680x472 base times the scale, capped by the OS maximum track size.
      // At 2.0 this is 1360x944 unless the screen limit is smaller.
-     Assert(w.ClientSize.Width==Math.Min((int)Math.Round(680*scale),SystemInformation.MaxWindowTrackSize.Width) && w.ClientSize.Height==Math.Min((int)Math.Round(472*scale),SystemInformation.MaxWindowTrackSize.Height),"DPI dimensions mismatch at "+scale+": actual="+w.ClientSize+", expected="+Math.Round(680*scale)+"x"+Math.Round(472*scale));
+     Assert(w.ClientSize.Width==Math.Min((int)Math.Round(MainWindow.DesignWidth*scale),SystemInformation.MaxWindowTrackSize.Width) && w.ClientSize.Height==Math.Min((int)Math.Round(MainWindow.DesignHeight*scale),SystemInformation.MaxWindowTrackSize.Height),"DPI dimensions mismatch at "+scale+": actual="+w.ClientSize+", expected="+Math.Round(MainWindow.DesignWidth*scale)+"x"+Math.Round(MainWindow.DesignHeight*scale));
      // 29.33 must match the base pixel size used in the Wordmark constructor. The allowed error is
      // 0.01.
      Assert(Math.Abs(wordmark.Font.Size-29.33f*scale)<.01f,"Font scaling drift at "+scale);
@@ -213,11 +213,11 @@ namespace ZALVIZO
      string pak=Path.Combine(root,"extracted.pak");
      // The expected hash belongs to the published package. Extract returns the hash of what it
      // wrote.
-     Assert(Engine.Extract(realArchive,pak,CancellationToken.None)=="6e874063de11043f5fa28a6f90ab9d5747c59bda80efa5539ffa421c27d0798c","Published archive extraction/hash mismatch");
-     string installed=Engine.Install(game,pak,"6e874063de11043f5fa28a6f90ab9d5747c59bda80efa5539ffa421c27d0798c",null);
+     Assert(Engine.Extract(realArchive,pak,CancellationToken.None)==Engine.KnownHash,"Published archive extraction/hash mismatch");
+     string installed=Engine.Install(game,pak,Engine.KnownHash,null);
      // The backup from this install holds the file left by the stale-receipt step above, which is
      // why "modified outside app" is expected.
-     Assert(Engine.Hash(target)=="6e874063de11043f5fa28a6f90ab9d5747c59bda80efa5539ffa421c27d0798c"&&File.ReadAllText(installed)=="modified outside app","Published package installation in fixture failed");
+     Assert(Engine.Hash(target)==Engine.KnownHash&&File.ReadAllText(installed)=="modified outside app","Published package installation in fixture failed");
     }
     if(report!=null)File.WriteAllText(report,"PASS: URL allowlist, immutable commits, folder validation, atomic replacement, backup, tampering rejection, cancellation, stale receipts, settings persistence, default/custom Steam library detection and published RAR extraction/install. Only temporary fixtures modified.");
    }
