@@ -154,10 +154,12 @@ namespace ZALVIZO
                 if(nativeRegion!=IntPtr.Zero && SetWindowRgn(Handle,nativeRegion,true)==0)DeleteObject(nativeRegion);
                 try
                 {
-                    // Older systems without dwmapi or these entry points skip this styling.
-                    int rounded=1; DwmSetWindowAttribute(Handle,2,ref rounded,sizeof(int));
-                    int dark=1; DwmSetWindowAttribute(Handle,33,ref dark,sizeof(int));
-                    int antialiasing=-2; DwmSetWindowAttribute(Handle,34,ref antialiasing,sizeof(int));
+                    // The system's own non-client rendering, corner rounding and border are turned
+                    // off, as the window draws its own. Older systems without dwmapi or these entry
+                    // points skip this styling.
+                    int nonClientRenderingDisabled=1; DwmSetWindowAttribute(Handle,2,ref nonClientRenderingDisabled,sizeof(int));
+                    int doNotRound=1; DwmSetWindowAttribute(Handle,33,ref doNotRound,sizeof(int));
+                    int noBorderColor=-2; DwmSetWindowAttribute(Handle,34,ref noBorderColor,sizeof(int));
                 }
                 catch(DllNotFoundException){}
                 catch(EntryPointNotFoundException){}

@@ -214,10 +214,10 @@ namespace ZALVIZO
      // The expected hash belongs to the published package. Extract returns the hash of what it
      // wrote.
      Assert(Engine.Extract(realArchive,pak,CancellationToken.None)==Engine.KnownHash,"Published archive extraction/hash mismatch");
-     string installed=Engine.Install(game,pak,Engine.KnownHash,null);
+     string secondBackup=Engine.Install(game,pak,Engine.KnownHash,null);
      // The backup from this install holds the file left by the stale-receipt step above, which is
      // why "modified outside app" is expected.
-     Assert(Engine.Hash(target)==Engine.KnownHash&&File.ReadAllText(installed)=="modified outside app","Published package installation in fixture failed");
+     Assert(Engine.Hash(target)==Engine.KnownHash&&File.ReadAllText(secondBackup)=="modified outside app","Published package installation in fixture failed");
     }
     if(report!=null)File.WriteAllText(report,"PASS: URL allowlist, immutable commits, folder validation, atomic replacement, backup, tampering rejection, cancellation, stale receipts, settings persistence, default/custom Steam library detection and published RAR extraction/install. Only temporary fixtures modified.");
    }
