@@ -244,7 +244,7 @@ namespace ZALVIZO
                 // The low word of WParam of WM_DPICHANGED carries the new DPI. For example, 144 /
                 // 96 gives a scale of 1.5.
                 float scale=(message.WParam.ToInt64()&0xffff)/96f;
-                var suggested=(DpiRectangle)System.Runtime.InteropServices.Marshal.PtrToStructure(message.LParam,typeof(DpiRectangle));
+                var suggested=(DpiRectangle)Marshal.PtrToStructure(message.LParam,typeof(DpiRectangle));
                 // The layout is rescaled from the remembered design bounds, and the window is then
                 // moved to the suggested rectangle's origin. Only the position is taken from it;
                 // the size comes from ApplyDpi.
@@ -287,10 +287,9 @@ namespace ZALVIZO
             latest=null; progress.ShowPercentage=false; progress.Value=0; remoteVersion.Text="Se verifică…"; remoteDetail.Links.Clear(); remoteDetail.Text="Verific versiunea publicată…"; status.Text="Verific versiunea publicată pe ZALVIZO…";
             try
             {
-                Func<Receipt> localReceipt=delegate{return Engine.Local(root,settings);};
                 // Reading the local receipt runs off the UI thread. An empty version is shown as
                 // "Necunoscută".
-                installed=await System.Threading.Tasks.Task.Run(localReceipt); localVersion.Text=root==null?"Alege folderul jocului":(installed!=null&&!String.IsNullOrEmpty(installed.Version)?installed.Version:"Necunoscută");
+                installed=await System.Threading.Tasks.Task.Run(delegate{return Engine.Local(root,settings);}); localVersion.Text=root==null?"Alege folderul jocului":(installed!=null&&!String.IsNullOrEmpty(installed.Version)?installed.Version:"Necunoscută");
                 latest=await Engine.Latest(cancellation.Token);
                 remoteVersion.Text=latest.version;
                 DateTimeOffset published;
