@@ -36,7 +36,7 @@ namespace ZALVIZO.Tests {
         [Fact] public void CornersShowTheDesktopBehindTheWindow() {
             Assert.StartsWith("PASS", File.ReadAllText(Run("--test-corners", "report.txt", "shot.png")));
             // The shot must show the window itself, not only the backdrop behind it.
-            using (Bitmap shot = new Bitmap(Path.Combine(folder, "shot.png"))) Assert.Equal(Color.FromArgb(11, 12, 15).ToArgb(), shot.GetPixel(shot.Width / 2, shot.Height - 30).ToArgb());
+            using (Bitmap shot = new Bitmap(Path.Combine(folder, "shot.png"))) Assert.Equal(Theme.Background.ToArgb(), shot.GetPixel(shot.Width / 2, shot.Height - 30).ToArgb());
         }
         [Fact] public void UiUpdatesAGameFolderFromTheFeed() { Assert.StartsWith("PASS", File.ReadAllText(Run("--test-ui", "report.txt"))); }
         [Fact] public void VerifyFeedWritesThePickedRelease() {
@@ -46,7 +46,7 @@ namespace ZALVIZO.Tests {
         }
         [Fact] public void CaptureWritesTheRoundedWindow() {
             using (Bitmap shot = new Bitmap(Run("--capture", "shot.png"))) {
-                Assert.Equal(new Size(680, 472), shot.Size);
+                Assert.Equal(new Size(MainWindow.DesignWidth, MainWindow.DesignHeight), shot.Size);
                 Assert.Equal(0, shot.GetPixel(1, 1).A);
                 Assert.Equal(255, shot.GetPixel(340, 30).A);
             }
